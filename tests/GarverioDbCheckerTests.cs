@@ -12,6 +12,7 @@ namespace CloudDataRecovery.Shared.Tests
     /// </summary>
     public class GarverioDbCheckerTests : IDisposable
     {
+        private const string GarverioKey = @"SOFTWARE\Garverio";
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "GarverioDbCheckerTests-" + Guid.NewGuid().ToString("N"));
         private readonly List<string> _keys = new List<string>();
 
@@ -20,17 +21,17 @@ namespace CloudDataRecovery.Shared.Tests
             foreach (var key in _keys)
                 Registry.LocalMachine.DeleteSubKeyTree(key, throwOnMissingSubKey: false);
             bool garverioEmpty;
-            using (var garverio = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Garverio"))
+            using (var garverio = Registry.LocalMachine.OpenSubKey(GarverioKey))
                 garverioEmpty = garverio?.SubKeyCount == 0 && garverio.ValueCount == 0;
             if (garverioEmpty)
-                Registry.LocalMachine.DeleteSubKey(@"SOFTWARE\Garverio");
+                Registry.LocalMachine.DeleteSubKey(GarverioKey);
             if (Directory.Exists(_dir))
                 Directory.Delete(_dir, recursive: true);
         }
 
         private void SetRegistryValue(string programName, string valueName, string value)
         {
-            var key = $@"SOFTWARE\Garverio\{programName}";
+            var key = $@"{GarverioKey}\{programName}";
             _keys.Add(key);
             using (var k = Registry.LocalMachine.CreateSubKey(key))
                 k.SetValue(valueName, value);
