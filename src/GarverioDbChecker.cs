@@ -137,7 +137,8 @@ namespace CloudDataRecovery.Shared
             try
             {
                 var content = File.ReadAllText(filePath);
-                return content.IndexOf("DBServer=127.0.0.1", StringComparison.OrdinalIgnoreCase) >= 0;
+                return content.IndexOf("DBServer=127.0.0.1", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                       content.IndexOf("DBServer=localhost", StringComparison.OrdinalIgnoreCase) >= 0;
             }
             catch
             {

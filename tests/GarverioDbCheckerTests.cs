@@ -68,6 +68,9 @@ namespace CloudDataRecovery.Shared.Tests
             SetRegistryValue("Hotel Automation", "InstallPath", _dir);
 
             Assert.True(GarverioDbChecker.IsDbLocalhostForPrefix("972"));
+
+            WriteDbAccessFile("DBAccess", "DBUser=sa\nDBServer=localhost\n");
+            Assert.True(GarverioDbChecker.IsDbLocalhostForPrefix("972"));
         }
 
         [Theory]
