@@ -155,8 +155,7 @@ namespace CloudDataRecovery.Shared
                 using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
                 using (var key = baseKey.OpenSubKey(subKeyPath, writable: false))
                 {
-                    var value = key?.GetValue(valueName);
-                    return value?.ToString();
+                    return key?.GetValue(valueName)?.ToString();
                 }
             }
             catch { return null; }
