@@ -1,5 +1,4 @@
 using System;
-using CloudDataRecovery.Shared;
 
 namespace CloudDataRecovery.Shared.Example
 {
